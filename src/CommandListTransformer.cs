@@ -616,6 +616,11 @@ namespace RAYLASE.SPICE3Apps.EndlessMotf
             AppendMove(item, time);
           }
 
+          if (targetList.Count > targetListCountBefore)
+          {
+            transformedToTargetIndexMap[x] = targetListCountBefore;
+          }
+
           prevTrajectoryPosition++;
           continue;
         }

@@ -561,7 +561,7 @@ namespace RAYLASE.SPICE3Apps.EndlessMotf
                         }
                     }
 
-                    Task.Delay(_samplingPeriodMs, _cancellationToken).Wait();
+                    Task.Delay(_samplingPeriodMs, _cancellationToken).Wait(_cancellationToken);
                 }
             }
             catch (ThreadAbortException) { }

@@ -70,7 +70,7 @@ namespace RAYLASE.SPICE3Apps.EndlessMotf
         private static string ToGoodResponse(string detail) => ("OK " + detail + _eomCharacter);
         private static string ToErrorResponse(Exception ex)
         {
-            string stackTrace = ex.StackTrace.Replace("\r\n", "|");
+            string stackTrace = ex.StackTrace.Replace(Environment.NewLine, "|");
             StringBuilder message = new StringBuilder("ERROR Message=\"");
             while (true)
             {
