@@ -146,8 +146,17 @@ namespace RAYLASE.SPICE3Apps.EndlessMotf
         {
             double minSpeedScale = _parser.GetDoubleAt(0);
             double maxSpeedScale = _parser.GetDoubleAt(1);
+            double previousMinSpeedScale = _controller.MinSpeedScale;
             _controller.MinSpeedScale = minSpeedScale;
-            _controller.MaxSpeedScale = maxSpeedScale;
+            try
+            {
+                _controller.MaxSpeedScale = maxSpeedScale;
+            }
+            catch
+            {
+                _controller.MinSpeedScale = previousMinSpeedScale; // an illegal upper bound leaves both limits as they were
+                throw;
+            }
             return ToGoodResponse("");
         }
         #endregion
