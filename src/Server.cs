@@ -20,7 +20,7 @@ namespace RAYLASE.SPICE3Apps.EndlessMotf
         private static readonly int _readTimeout = 10000; // [ms]
         private static readonly char _eomCharacter = '\n';
 
-        private MotfController _controller;
+        internal MotfController _controller;
 
         public bool IsRunning => _listenerTask != null && !_listenerTask.IsCompleted;
 

@@ -1,0 +1,284 @@
+using System;
+using System.Globalization;
+using System.IO;
+using System.Linq;
+using System.Net.Sockets;
+using System.Text;
+using System.Threading;
+
+using RAYLASE.SPICE3;
+using RAYLASE.SPICE3.ClientLib;
+
+using Xunit;
+
+namespace RAYLASE.SPICE3Apps.EndlessMotf.Tests
+{
+    /// <summary>
+    /// Drives a <see cref="Server"/>, with its <see cref="MotfController"/> and the stand-in card, over TCP on loopback.
+    /// Every test starts a server on port 49375, so they all stay in this one class and run one after another.
+    /// </summary>
+    public sealed class ServerTests : IDisposable
+    {
+        private const double _beltSpeed = 0.0005; // [mm/µs], the stand-in belt's
+
+        private readonly Server _server = new();
+        private readonly TcpClient _connection;
+        private readonly StreamReader _answers;
+
+        public ServerTests()
+        {
+            _server.Start();
+            _connection = new TcpClient("127.0.0.1", 49375);
+            _answers = new StreamReader(_connection.GetStream(), Encoding.ASCII);
+        }
+
+        public void Dispose()
+        {
+            _connection.Dispose();
+            _server.Stop();
+            _server.Dispose();
+        }
+
+        #region Helpers
+        private MotfController Controller => _server._controller;
+
+        private string Send(string command)
+        {
+            _connection.GetStream().Write(Encoding.ASCII.GetBytes(command + "\n"));
+            return _answers.ReadLine();
+        }
+
+        private static void WriteList(int listID, string commands)
+        {
+            Directory.CreateDirectory("card");
+            File.WriteAllLines($"card/{listID}.txt", commands.Split('|'));
+        }
+
+        private static CommandList ReadList(int listID)
+        {
+            var list = new CommandList();
+            list.AddRange(File.ReadAllLines($"card/{listID}.txt").Select(Command.Parse));
+            return list;
+        }
+
+        /// <summary>Marks 10 mm, jumps 10 mm on: a cycle of 10000 + 100 + 1000 + 100 µs for a part of 20 mm.</summary>
+        private static string Part(int loopCount, string beforeMark = "") =>
+            $"JumpAbs 0 0|LoopStart {loopCount} 1|{beforeMark}MarkAbs 10 0|JumpAbs 20 0|LoopEnd";
+
+        private double Convert(int source, int target)
+        {
+            string answer = Send($"convertlist {source} {target}");
+            Assert.StartsWith("OK speed ", answer);
+            return double.Parse(answer["OK speed ".Length..], CultureInfo.InvariantCulture);
+        }
+
+        private void WaitForController(int seconds = 10)
+        {
+            // A thread of its own: one of the thread pool's could hold up the controller's callbacks.
+            var waiter = new Thread(Controller.WaitForControllerTask) { IsBackground = true };
+            waiter.Start();
+            Assert.True(waiter.Join(TimeSpan.FromSeconds(seconds)), "The controller thread did not end.");
+        }
+
+        /// <summary>A short list runs to its end only when the card runs nothing else.</summary>
+        private void AssertCardRunsNoList()
+        {
+            WriteList(1, Part(10));
+            Convert(1, 2);
+            Assert.Equal("OK ", Send("execute 2"));
+            WaitForController(5);
+        }
+
+        private static void AssertNear(double expected, double actual) => Assert.InRange(actual, expected * 0.95, expected * 1.05);
+        #endregion
+
+        [Fact]
+        public void Version_AnswersTheAssemblyVersion()
+        {
+            Assert.Equal($"OK {typeof(Server).Assembly.GetName().Version}", Send("version?"));
+        }
+
+        [Fact]
+        public void SpeedScaleLimits_ReadBackAsSet_AndAnIllegalBoundChangesNeither()
+        {
+            Assert.Equal("OK ", Send("setspeedscalelimit 0.2 0.9"));
+            Assert.Equal("OK 0.2, 0.9", Send("getspeedscalelimit"));
+
+            Assert.StartsWith("ERROR Message=\"Illegal upper bound", Send("setspeedscalelimit 0.5 1.5"));
+            Assert.StartsWith("ERROR Message=\"Illegal lower bound", Send("setspeedscalelimit -0.1 0.5"));
+            Assert.Equal("OK 0.2, 0.9", Send("getspeedscalelimit"));
+        }
+
+        [Fact]
+        public void BadCommands_AnswerOneErrorLineEach_AndTheConnectionGoesOn()
+        {
+            Assert.StartsWith("ERROR Message=\"Unknown command: 'bogus'\"", Send("bogus"));
+            Assert.StartsWith("ERROR Message=\"Not enough arguments", Send("convertlist 1"));
+            Assert.StartsWith("ERROR Message=\"Argument 0 cannot be parsed as type 'i'\"", Send("execute x"));
+            Assert.StartsWith("ERROR Message=\"Forcing an exception|Bad argument\" Stacktrace=\"", Send("forceex"));
+            Assert.StartsWith("OK ", Send("version?"));
+        }
+
+        [Fact]
+        public void ConvertList_StoresAClosedEndlessList_AndAnswersTheMatchingSpeed()
+        {
+            WriteList(1, Part(-1));
+
+            Assert.Equal(20.0 / 11200.0, Convert(1, 2), 12);
+
+            var converted = ReadList(2);
+            var loop = converted.SkipWhile(c => c.CmdCode != CommandCode.LoopStart).TakeWhile(c => c.CmdCode != CommandCode.LoopEnd);
+            var travel = loop.Where(c => c.CmdCode is CommandCode.JumpRel3D or CommandCode.MarkRel3D)
+                             .Aggregate(Point3D.Zero, (sum, c) => sum + new Point3D(c.Values[0], c.Values[1], c.Values[2]));
+            Assert.True(travel.Magnitude < 1e-9, $"The loop travels {travel}");
+        }
+
+        [Fact]
+        public void ConvertList_UnrollsANestedLoop_LeadInThenRotatedBodyThenTail()
+        {
+            // Body A B C = Sleep, up 5, down 5, three times: A B, then twice C A B, then C.
+            WriteList(1, "JumpAbs 0 0|LoopStart -1 1|MarkAbs 10 0|LoopStart 3 2|Sleep 50|MarkRel 0 5|MarkRel 0 -5|LoopEnd|JumpAbs 20 0|LoopEnd");
+            Convert(1, 2);
+
+            var shape = ReadList(2).Skip(5).Select(c => c.CmdCode switch
+            {
+                CommandCode.LoopStart => $"[{c.Values[0]}",
+                CommandCode.LoopEnd => "]",
+                CommandCode.MarkRel3D when c.Values[1] != 0 => c.Values[1].ToString(CultureInfo.InvariantCulture),
+                _ => null,
+            }).Where(s => s != null);
+            Assert.Equal("[-1 5 [2 -5 5 ] -5 ]", string.Join(" ", shape));
+        }
+
+        [Fact]
+        public void ConvertList_AppliesSetCommandsToTheMovesAfterThem()
+        {
+            // Mark 10 mm at 0.001, poly delay 10, mark 10 mm at 0.002, mark delay 100, jump 10 mm at 0.01, jump delay 300.
+            WriteList(1, "JumpAbs 0 0|LoopStart -1 1|MarkAbs 10 0|SetMarkSpeed 0.002|MarkAbs 20 0|SetJumpDelay 300|JumpAbs 30 0|LoopEnd");
+
+            Assert.Equal(30.0 / (10000 + 10 + 5000 + 100 + 1000 + 300), Convert(1, 2), 12);
+        }
+
+        [Fact]
+        public void ConvertList_RemapsAbsoluteBranchTargets_ToAMoveAndToALoopStart()
+        {
+            WriteList(1, "JumpAbs 0 0|BranchAbs 3|BranchAbs 4|JumpAbs 5 0|" + "LoopStart -1 1|MarkAbs 10 0|JumpAbs 20 0|LoopEnd");
+            Convert(1, 2);
+
+            var converted = ReadList(2);
+            var branches = converted.Where(c => c.CmdCode == CommandCode.BranchAbs).Select(c => (int)c.Values[0]).ToArray();
+            Assert.Equal(CommandCode.SetJumpSpeed, converted[branches[0]].CmdCode);
+            Assert.Equal(CommandCode.JumpRel3D, converted[branches[0] + 1].CmdCode);
+            Assert.True(converted[branches[0] + 1].Values[0] > 0, "The branch must land on the jump to x = 5");
+            Assert.Equal(CommandCode.LoopStart, converted[branches[1]].CmdCode);
+        }
+
+        [Theory]
+        [InlineData("JumpAbs 0 0|LoopStart -1 1|ArcAbs 5 5 90|JumpAbs 20 0|LoopEnd", "Curve command")]
+        [InlineData("MarkAbs 0 0|LoopStart -1 1|MarkAbs 10 0|JumpAbs 20 0|LoopEnd", "The list must begin with a 'Jump'")]
+        [InlineData("JumpAbs 0 0|LoopStart -1 1|JumpAbs 10 0|JumpAbs 20 0|LoopEnd", "at least one 'Mark'")]
+        [InlineData("JumpAbs 20 0|LoopStart -1 1|MarkAbs 10 0|JumpAbs 0 0|LoopEnd", "Belt direction is not alligning")]
+        [InlineData("JumpAbs 0 0|LoopStart -1 1|MarkAbs 10 0|BranchAbs 3|JumpAbs 20 0|LoopEnd", "inside the outside loop")]
+        [InlineData("JumpAbs 0 0|LoopStart -1 1|MarkAbs 10 0|LoopStart 3 2|MarkRel 3 0|LoopEnd|JumpAbs 20 0|LoopEnd", "should be closed")]
+        public void ConvertList_RefusesAListThatCannotRunEndlessly(string list, string reason)
+        {
+            WriteList(1, list);
+
+            string answer = Send("convertlist 1 2");
+
+            Assert.StartsWith("ERROR Message=\"", answer);
+            Assert.Contains(reason, answer);
+        }
+
+        [Fact]
+        public void DeleteListAndClear_RemoveConvertedListsFromCardAndController()
+        {
+            WriteList(1, Part(-1));
+            Convert(1, 2);
+            Convert(1, 3);
+
+            Assert.Equal("OK ", Send("deletelist 2"));
+            Assert.False(File.Exists("card/2.txt"));
+            Assert.StartsWith("ERROR", Send("execute 2"));
+            Assert.True(File.Exists("card/3.txt"));
+
+            Assert.Equal("OK ", Send("clear"));
+            Assert.False(File.Exists("card/3.txt"));
+            Assert.StartsWith("ERROR", Send("execute 3"));
+        }
+
+        [Fact]
+        public void Execute_ScalesThePowerToTheBelt_SwitchesListsOnListDone_AndEndsAfterTheLast()
+        {
+            using var card = new ClientAPI("localhost", 49374);
+            WriteList(1, Part(60));
+            WriteList(4, Part(200, "SetMarkSpeed 0.002|"));
+            double firstSpeed = Convert(1, 2);
+            double secondSpeed = Convert(4, 3);
+
+            Assert.Equal("OK ", Send("execute 2"));
+            Assert.Equal("OK ", Send("execute 3"));
+            Thread.Sleep(400);
+            AssertNear(_beltSpeed / firstSpeed, card.Laser.PowerScale);
+
+            WaitForController();
+            Assert.Equal(secondSpeed, card.Motf.Factor1xSpeed);
+            AssertNear(_beltSpeed / secondSpeed, card.Laser.PowerScale);
+            Assert.StartsWith("ERROR", Send("execute 9"));
+        }
+
+        [Fact]
+        public void Execute_OfAListTooSlowForTheBelt_AbortsTheCardByItself()
+        {
+            // 2 mm in about 10300 µs: the belt is 2.6 times faster, above the upper limit.
+            WriteList(5, "JumpAbs 0 0|LoopStart -1 1|SetMarkSpeed 0.0001|MarkAbs 1 0|JumpAbs 2 0|LoopEnd");
+            Convert(5, 6);
+
+            Assert.Equal("OK ", Send("execute 6"));
+
+            WaitForController();
+            AssertCardRunsNoList();
+        }
+
+        [Fact]
+        public void Abort_StopsTheCardAndTheController()
+        {
+            WriteList(1, Part(-1));
+            Convert(1, 2);
+            Assert.Equal("OK ", Send("execute 2"));
+            Thread.Sleep(300);
+
+            Assert.Equal("OK ", Send("abort"));
+
+            Assert.False(Controller.IsRunning);
+            AssertCardRunsNoList();
+        }
+
+        [Fact]
+        public void ErrorCallback_EndsTheControllerThread()
+        {
+            WriteList(1, Part(-1));
+            Convert(1, 2);
+            File.Delete("card/2.txt"); // the card reports the missing list through its error callback
+
+            Assert.Equal("OK ", Send("execute 2"));
+
+            WaitForController();
+        }
+
+        [Fact]
+        public void ResetToDefault_ResetsTheCard()
+        {
+            using var card = new ClientAPI("localhost", 49374);
+            card.Laser.SetPowerScale(0.3);
+            card.Process.SetSpeedScale(0.5);
+            card.Motf.SetFactor1xSpeed(0.002);
+
+            Controller.ResetToDefault();
+
+            Assert.Equal(1.0, card.Laser.PowerScale);
+            Assert.Equal(1.0, card.Process.SpeedScale);
+            Assert.Equal(0.0, card.Motf.Factor1xSpeed);
+        }
+    }
+}
