@@ -8,10 +8,11 @@ using System.Threading;
 
 using RAYLASE.SPICE3;
 using RAYLASE.SPICE3.ClientLib;
+using RAYLASE.SPICE3Apps.EndlessMotf;
 
 using Xunit;
 
-namespace RAYLASE.SPICE3Apps.EndlessMotf.Tests
+namespace EndlessMotf.Tests
 {
     /// <summary>
     /// Drives a <see cref="Server"/>, with its <see cref="MotfController"/> and the stand-in card, over TCP on loopback.
