@@ -5,6 +5,7 @@ using System.Linq;
 using System.Net.Sockets;
 using System.Text;
 using System.Threading;
+using System.Threading.Tasks;
 
 using RAYLASE.SPICE3;
 using RAYLASE.SPICE3.ClientLib;
@@ -23,6 +24,7 @@ namespace EndlessMotf.Tests
         private const double _beltSpeed = 0.0005; // [mm/µs], the stand-in belt's
 
         private readonly Server _server = new();
+        private readonly ClientAPI _card = new("localhost", 49374); // reads the card's lists and scales
         private readonly TcpClient _connection;
         private readonly StreamReader _answers;
 
@@ -38,6 +40,7 @@ namespace EndlessMotf.Tests
             _connection.Dispose();
             _server.Stop();
             _server.Dispose();
+            _card.Dispose();
         }
 
         #region Helpers
@@ -55,12 +58,7 @@ namespace EndlessMotf.Tests
             File.WriteAllLines($"card/{listID}.txt", commands.Split('|'));
         }
 
-        private static CommandList ReadList(int listID)
-        {
-            var list = new CommandList();
-            list.AddRange(File.ReadAllLines($"card/{listID}.txt").Select(Command.Parse));
-            return list;
-        }
+        private CommandList ReadList(int listID) => _card.List.Get(listID);
 
         /// <summary>Marks 10 mm, jumps 10 mm on: a cycle of 10000 + 100 + 1000 + 100 µs for a part of 20 mm.</summary>
         private static string Part(int loopCount, string beforeMark = "") =>
@@ -73,21 +71,24 @@ namespace EndlessMotf.Tests
             return double.Parse(answer["OK speed ".Length..], CultureInfo.InvariantCulture);
         }
 
-        private void WaitForController(int seconds = 10)
+        /// <summary>
+        /// Waits without holding a thread of the pool: the tests run on the pool, and the controller's timer and
+        /// callbacks need it too.
+        /// </summary>
+        private async Task WaitForController(int seconds = 10)
         {
-            // A thread of its own: one of the thread pool's could hold up the controller's callbacks.
-            var waiter = new Thread(Controller.WaitForControllerTask) { IsBackground = true };
-            waiter.Start();
-            Assert.True(waiter.Join(TimeSpan.FromSeconds(seconds)), "The controller thread did not end.");
+            var ended = new TaskCompletionSource();
+            new Thread(() => { Controller.WaitForControllerTask(); ended.SetResult(); }) { IsBackground = true }.Start();
+            Assert.True(await Task.WhenAny(ended.Task, Task.Delay(TimeSpan.FromSeconds(seconds))) == ended.Task, "The controller thread did not end.");
         }
 
         /// <summary>A short list runs to its end only when the card runs nothing else.</summary>
-        private void AssertCardRunsNoList()
+        private async Task AssertCardRunsNoList()
         {
             WriteList(1, Part(10));
             Convert(1, 2);
             Assert.Equal("OK ", Send("execute 2"));
-            WaitForController(5);
+            await WaitForController(5);
         }
 
         private static void AssertNear(double expected, double actual) => Assert.InRange(actual, expected * 0.95, expected * 1.05);
@@ -209,9 +210,8 @@ namespace EndlessMotf.Tests
         }
 
         [Fact]
-        public void Execute_ScalesThePowerToTheBelt_SwitchesListsOnListDone_AndEndsAfterTheLast()
+        public async Task Execute_ScalesThePowerToTheBelt_SwitchesListsOnListDone_AndEndsAfterTheLast()
         {
-            using var card = new ClientAPI("localhost", 49374);
             WriteList(1, Part(60));
             WriteList(4, Part(200, "SetMarkSpeed 0.002|"));
             double firstSpeed = Convert(1, 2);
@@ -219,17 +219,17 @@ namespace EndlessMotf.Tests
 
             Assert.Equal("OK ", Send("execute 2"));
             Assert.Equal("OK ", Send("execute 3"));
-            Thread.Sleep(400);
-            AssertNear(_beltSpeed / firstSpeed, card.Laser.PowerScale);
+            await Task.Delay(400);
+            AssertNear(_beltSpeed / firstSpeed, _card.Laser.PowerScale);
 
-            WaitForController();
-            Assert.Equal(secondSpeed, card.Motf.Factor1xSpeed);
-            AssertNear(_beltSpeed / secondSpeed, card.Laser.PowerScale);
+            await WaitForController();
+            Assert.Equal(secondSpeed, _card.Motf.Factor1xSpeed);
+            AssertNear(_beltSpeed / secondSpeed, _card.Laser.PowerScale);
             Assert.StartsWith("ERROR", Send("execute 9"));
         }
 
         [Fact]
-        public void Execute_OfAListTooSlowForTheBelt_AbortsTheCardByItself()
+        public async Task Execute_OfAListTooSlowForTheBelt_AbortsTheCardByItself()
         {
             // 2 mm in about 10300 µs: the belt is 2.6 times faster, above the upper limit.
             WriteList(5, "JumpAbs 0 0|LoopStart -1 1|SetMarkSpeed 0.0001|MarkAbs 1 0|JumpAbs 2 0|LoopEnd");
@@ -237,26 +237,26 @@ namespace EndlessMotf.Tests
 
             Assert.Equal("OK ", Send("execute 6"));
 
-            WaitForController();
-            AssertCardRunsNoList();
+            await WaitForController();
+            await AssertCardRunsNoList();
         }
 
         [Fact]
-        public void Abort_StopsTheCardAndTheController()
+        public async Task Abort_StopsTheCardAndTheController()
         {
             WriteList(1, Part(-1));
             Convert(1, 2);
             Assert.Equal("OK ", Send("execute 2"));
-            Thread.Sleep(300);
+            await Task.Delay(300);
 
             Assert.Equal("OK ", Send("abort"));
 
             Assert.False(Controller.IsRunning);
-            AssertCardRunsNoList();
+            await AssertCardRunsNoList();
         }
 
         [Fact]
-        public void ErrorCallback_EndsTheControllerThread()
+        public async Task ErrorCallback_EndsTheControllerThread()
         {
             WriteList(1, Part(-1));
             Convert(1, 2);
@@ -264,22 +264,21 @@ namespace EndlessMotf.Tests
 
             Assert.Equal("OK ", Send("execute 2"));
 
-            WaitForController();
+            await WaitForController();
         }
 
         [Fact]
         public void ResetToDefault_ResetsTheCard()
         {
-            using var card = new ClientAPI("localhost", 49374);
-            card.Laser.SetPowerScale(0.3);
-            card.Process.SetSpeedScale(0.5);
-            card.Motf.SetFactor1xSpeed(0.002);
+            _card.Laser.SetPowerScale(0.3);
+            _card.Process.SetSpeedScale(0.5);
+            _card.Motf.SetFactor1xSpeed(0.002);
 
             Controller.ResetToDefault();
 
-            Assert.Equal(1.0, card.Laser.PowerScale);
-            Assert.Equal(1.0, card.Process.SpeedScale);
-            Assert.Equal(0.0, card.Motf.Factor1xSpeed);
+            Assert.Equal(1.0, _card.Laser.PowerScale);
+            Assert.Equal(1.0, _card.Process.SpeedScale);
+            Assert.Equal(0.0, _card.Motf.Factor1xSpeed);
         }
     }
 }
