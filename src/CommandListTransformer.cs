@@ -48,6 +48,14 @@ namespace RAYLASE.SPICE3Apps.EndlessMotf
       CommandCode.BranchAbs2
     };
 
+    // A relative branch counts its target from its own index.
+    static readonly HashSet<CommandCode> _relativeBranchCommandCodes = new HashSet<CommandCode>
+    {
+      CommandCode.BranchRel,
+      CommandCode.BranchRel2,
+      CommandCode.BranchRel3
+    };
+
     private static CommandList TransformToRelativeRepresentation(CommandList list, out Dictionary<Command, List<int>> occurrences)
     {
       var result = new CommandList();
@@ -103,6 +111,10 @@ namespace RAYLASE.SPICE3Apps.EndlessMotf
       foreach (var position in branchJumpAbsItems)
       {
         var target = new CommandValueReader(list[position]).AsInt32;
+        if (_relativeBranchCommandCodes.Contains(list[position].CmdCode))
+        {
+          target += position;
+        }
 
         if (position >= outsideLoopStart &&
             position <= outsideLoopEnd &&
@@ -833,9 +845,18 @@ namespace RAYLASE.SPICE3Apps.EndlessMotf
       foreach (Command branchJump in absoluteBranchJumps)
       {
         var sourceTargetIndex = new CommandValueReader(branchJump).AsInt32;
+        bool isRelative = _relativeBranchCommandCodes.Contains(branchJump.CmdCode);
+        if (isRelative)
+        {
+          sourceTargetIndex += sourceList.FindIndex(command => ReferenceEquals(command, branchJump));
+        }
         var remappedTargetIndex = ResolveBranchTargetPosition(sourceTargetIndex, sourceList, sourceToTransformedOccurrences, transformedToTargetIndexMap, transformedCount);
+        if (isRelative)
+        {
+          remappedTargetIndex -= targetList.FindIndex(command => ReferenceEquals(command, branchJump));
+        }
 
-        // The target index is written back into the command in the output list in place.
+        // The target index, or a relative branch's offset, is written back into the command in the output list in place.
         new CommandValueReader(branchJump).AsInt32 = remappedTargetIndex;
       }
     }

@@ -162,9 +162,9 @@ namespace EndlessMotf.Tests
         }
 
         [Fact]
-        public void ConvertList_RemapsAbsoluteBranchTargets_ToAMoveAndToALoopStart()
+        public void ConvertList_RemapsBranchTargets_ToAMoveAndToALoopStart_AndARelativeOneByItsOffset()
         {
-            WriteList(1, "JumpAbs 0 0|BranchAbs 3|BranchAbs 4|JumpAbs 5 0|" + "LoopStart -1 1|MarkAbs 10 0|JumpAbs 20 0|LoopEnd");
+            WriteList(1, "JumpAbs 0 0|BranchAbs 4|BranchAbs 5|BranchRel 2|JumpAbs 5 0|" + "LoopStart -1 1|MarkAbs 10 0|JumpAbs 20 0|LoopEnd");
             Convert(1, 2);
 
             var converted = ReadList(2);
@@ -173,6 +173,9 @@ namespace EndlessMotf.Tests
             Assert.Equal(CommandCode.JumpRel3D, converted[branches[0] + 1].CmdCode);
             Assert.True(converted[branches[0] + 1].Values[0] > 0, "The branch must land on the jump to x = 5");
             Assert.Equal(CommandCode.LoopStart, converted[branches[1]].CmdCode);
+
+            int relative = converted.FindIndex(c => c.CmdCode == CommandCode.BranchRel);
+            Assert.Equal(CommandCode.LoopStart, converted[relative + (int)converted[relative].Values[0]].CmdCode);
         }
 
         [Theory]

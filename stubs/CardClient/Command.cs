@@ -16,7 +16,7 @@ namespace RAYLASE.SPICE3
         Sleep,                                          // time [µs]
         LoopStart,                                      // count (-1 repeats without end), id
         LoopEnd,
-        BranchAbs, BranchAbs2, BranchRel, BranchRel2, BranchRel3, // target index
+        BranchAbs, BranchAbs2, BranchRel, BranchRel2, BranchRel3, // target index, counted from the branch for BranchRel…
         SetJumpSpeed, SetMarkSpeed, SetJumpDelay, SetMarkDelay, SetMarkPolyDelay, // one value
     }
 
