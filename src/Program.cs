@@ -18,7 +18,7 @@ namespace RAYLASE.SPICE3Apps.EndlessMotf
             Console.CancelKeyPress += (_, ea) =>
             {
                 ea.Cancel = true;  // don't terminate immediately
-                tcs.SetResult();   // continue from tcs.Task.Wait() below
+                tcs.TrySetResult();   // continue from tcs.Task.Wait() below; a second Ctrl+C finds it already set
                 sigintReceived = true;
             };
 

@@ -359,6 +359,10 @@ namespace RAYLASE.SPICE3Apps.EndlessMotf
 
             // Allow enough time for the listener task to setup the socket
             _listenerReady.WaitOne(millisecondsTimeout: 1000);
+            if (_listenerTask.IsFaulted)
+            {
+                _listenerTask.GetAwaiter().GetResult();   // e.g. the port is in use: rethrows why the socket could not be set up
+            }
         }
 
         public void Stop()

@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics;
 using System.Globalization;
 using System.IO;
 using System.Linq;
@@ -98,6 +99,38 @@ namespace EndlessMotf.Tests
         public void Version_AnswersTheAssemblyVersion()
         {
             Assert.Equal($"OK {typeof(Server).Assembly.GetName().Version}", Send("version?"));
+        }
+
+        [Fact]
+        public void Start_OnAPortInUse_Throws()
+        {
+            using var second = new Server();
+
+            Assert.Throws<SocketException>(second.Start);
+        }
+
+        [Fact]
+        public void CtrlC_StopsTheProgram_AlsoWhenPressedTwice()
+        {
+            _connection.Dispose();
+            _server.Stop(); // the program takes the port
+            using var program = Process.Start(new ProcessStartInfo("dotnet", Path.Combine(AppContext.BaseDirectory, "EndlessMotf.dll")) { RedirectStandardOutput = true });
+            while (!program.StandardOutput.ReadLine().Contains("Starting the server."))
+            {
+            }
+            Thread.Sleep(500);
+            using var idle = new TcpClient("127.0.0.1", 49375); // keeps the server's Stop waiting for it
+            while (!program.StandardOutput.ReadLine().Contains("Opened connection"))
+            {
+            }
+
+            Process.Start("kill", $"-INT {program.Id}").WaitForExit();
+            Thread.Sleep(300);
+            Process.Start("kill", $"-INT {program.Id}").WaitForExit();
+
+            Assert.True(program.WaitForExit(10000));
+            Assert.Contains("Exiting...", program.StandardOutput.ReadToEnd());
+            Assert.Equal(0, program.ExitCode);
         }
 
         [Fact]
