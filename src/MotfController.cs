@@ -250,13 +250,18 @@ namespace RAYLASE.SPICE3Apps.EndlessMotf
             CommandListTransformer cft = new(_client.Process.GetVariables());
             Point3D direction = _client.Motf.GetConfig().MainDirection;
             var newList = cft.ConvertList(sourceList, direction);
-            _contextsByIds[targetListID] = new()
+            _contextLock.Wait();
+            try
             {
-                TargetID = targetListID,
-                MatchingBeltSpeed = cft.MatchingBeltSpeed,
-                PartLength = cft.PartLength,
-                PartTotalTime = cft.PartTotalTime
-            };
+                _contextsByIds[targetListID] = new()
+                {
+                    TargetID = targetListID,
+                    MatchingBeltSpeed = cft.MatchingBeltSpeed,
+                    PartLength = cft.PartLength,
+                    PartTotalTime = cft.PartTotalTime
+                };
+            }
+            finally { _contextLock.Release(); }
             _client.List.Set(targetListID, newList);
         }
 
@@ -400,6 +405,7 @@ namespace RAYLASE.SPICE3Apps.EndlessMotf
                 _controllerThread.Join(1000);
             }
             _currentContext = null;
+            _contextQueue.Clear();   // the card has dropped the queued lists with the running one
         }
 
         internal virtual void SetFactorSpeed(double speed) => _client.Motf.SetFactor1xSpeed(speed);
@@ -556,6 +562,12 @@ namespace RAYLASE.SPICE3Apps.EndlessMotf
                                 // Abort to ensure the part's ejection from the system
                                 _logger.Info($"MOTF SpeedScale {scale} was {stateViolationsInRow} consecutive times outside the limit [{MinSpeedScale}, {MaxSpeedScale}]. Aborting Execution");
                                 _client.List.AbortExecution();
+                                _contextLock.Wait(_cancellationToken);
+                                try
+                                {
+                                    _contextQueue.Clear();   // the abort has dropped the queued lists too
+                                }
+                                finally { _contextLock.Release(); }
                                 break;
                             }
                         }

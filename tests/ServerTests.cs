@@ -83,12 +83,13 @@ namespace EndlessMotf.Tests
             Assert.True(await Task.WhenAny(ended.Task, Task.Delay(TimeSpan.FromSeconds(seconds))) == ended.Task, "The controller thread did not end.");
         }
 
-        /// <summary>A short list runs to its end only when the card runs nothing else.</summary>
+        /// <summary>A short list runs with its own belt speed, and to its end only when the card runs nothing else.</summary>
         private async Task AssertCardRunsNoList()
         {
             WriteList(1, Part(10));
-            Convert(1, 2);
+            double speed = Convert(1, 2);
             Assert.Equal("OK ", Send("execute 2"));
+            Assert.Equal(speed, _card.Motf.Factor1xSpeed);
             await WaitForController(5);
         }
 
@@ -272,6 +273,7 @@ namespace EndlessMotf.Tests
             Convert(5, 6);
 
             Assert.Equal("OK ", Send("execute 6"));
+            Assert.Equal("OK ", Send("execute 6")); // queued behind the first, and dropped with it
 
             await WaitForController();
             await AssertCardRunsNoList();
@@ -283,6 +285,7 @@ namespace EndlessMotf.Tests
             WriteList(1, Part(-1));
             Convert(1, 2);
             Assert.Equal("OK ", Send("execute 2"));
+            Assert.Equal("OK ", Send("execute 2")); // queued behind the first, and dropped with it
             await Task.Delay(300);
 
             Assert.Equal("OK ", Send("abort"));
