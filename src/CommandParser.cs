@@ -116,7 +116,7 @@ namespace RAYLASE.SPICE3Apps.EndlessMotf
                 argumentIndex++;
                 bool parsed = argumentType switch
                 {
-                    'i' => int.TryParse(_token[argumentIndex], NumberStyles.Number, CultureInfo.InvariantCulture, out _),
+                    'i' => int.TryParse(_token[argumentIndex], NumberStyles.Integer, CultureInfo.InvariantCulture, out _),
                     'f' => float.TryParse(_token[argumentIndex], NumberStyles.Float, CultureInfo.InvariantCulture, out _),
                     'd' => double.TryParse(_token[argumentIndex], NumberStyles.Float, CultureInfo.InvariantCulture, out _),
                     's' => true, // strings are fine as they are. No format checking is required
