@@ -405,7 +405,7 @@ namespace RAYLASE.SPICE3Apps.EndlessMotf
                 _controllerThread.Join(1000);
             }
             _currentContext = null;
-            _contextQueue.Clear();   // the card has dropped the queued lists with the running one
+            _contextQueue.Clear();   // nothing queued is run under this controller any more: the next Start begins with its own list
         }
 
         internal virtual void SetFactorSpeed(double speed) => _client.Motf.SetFactor1xSpeed(speed);
