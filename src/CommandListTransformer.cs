@@ -39,7 +39,7 @@ namespace RAYLASE.SPICE3Apps.EndlessMotf
     public double MatchingBeltSpeed { get { return _matchingBeltVelocity.Magnitude; } }
 
 
-    static readonly HashSet<CommandCode> _absoluteBranchCommandCodes = new HashSet<CommandCode>
+    static readonly HashSet<CommandCode> _branchCommandCodes = new HashSet<CommandCode>
     {
       CommandCode.BranchRel,
       CommandCode.BranchRel2,
@@ -60,7 +60,7 @@ namespace RAYLASE.SPICE3Apps.EndlessMotf
     {
       var result = new CommandList();
       bool hasOutsideLoop = false;
-      var branchJumpAbsItems = new List<int>();
+      var branchPositions = new List<int>();
       int outsideLoopStart = -1;
       int outsideLoopEnd = -1;
 
@@ -95,9 +95,9 @@ namespace RAYLASE.SPICE3Apps.EndlessMotf
           outsideLoopEnd = i;
           result.Add(command);
         }
-        else if (_absoluteBranchCommandCodes.Contains(command.CmdCode))
+        else if (_branchCommandCodes.Contains(command.CmdCode))
         {
-          branchJumpAbsItems.Add(i);
+          branchPositions.Add(i);
           result.Add(command);
         }
         else
@@ -108,7 +108,7 @@ namespace RAYLASE.SPICE3Apps.EndlessMotf
 
       // Only branches whose own position and target both fall inside the outer loop span are
       // rejected; branches into or out of that span pass this check.
-      foreach (var position in branchJumpAbsItems)
+      foreach (var position in branchPositions)
       {
         var target = new CommandValueReader(list[position]).AsInt32;
         if (_relativeBranchCommandCodes.Contains(list[position].CmdCode))
@@ -132,12 +132,12 @@ namespace RAYLASE.SPICE3Apps.EndlessMotf
       for (int i = 0; i < result.Count; i++)
       {
         var item = result[i];
-        if (!occurrences.TryGetValue(item, out var list_))
+        if (!occurrences.TryGetValue(item, out var indices))
         {
-          list_ = new List<int>();
-          occurrences.Add(item, list_);
+          indices = new List<int>();
+          occurrences.Add(item, indices);
         }
-        list_.Add(i);
+        indices.Add(i);
       }
 
       return result;
@@ -437,8 +437,8 @@ namespace RAYLASE.SPICE3Apps.EndlessMotf
         // Index of the first move or nested loop; everything up to and including it is emitted
         // once as a lead-in.
         var firstSimpleCommandPosition = TrajectoryItems.FindIndex(item => item is LoopCommand ||
-                                                                           (item is SimpleCommand temp) &&
-                                                                           temp.IsTrajectoryItem);
+                                                                           (item is SimpleCommand simpleCommand) &&
+                                                                           simpleCommand.IsTrajectoryItem);
 
 
         foreach (var entry in TrajectoryItems.Take(firstSimpleCommandPosition + 1))
@@ -498,7 +498,7 @@ namespace RAYLASE.SPICE3Apps.EndlessMotf
       Point3D scannerEndPosition = prevNominalPosition;
 
       bool isLaserOn = false;
-      bool isFirstJump = false;
+      bool isFirstMoveCopied = false;
 
       transformedToTargetIndexMap = new Dictionary<int, int>();
 
@@ -609,12 +609,12 @@ namespace RAYLASE.SPICE3Apps.EndlessMotf
 
           // The first move is copied unchanged, at its own speed, so the part starts from the
           // absolute position given in the list.
-          if (!isFirstJump)
+          if (!isFirstMoveCopied)
           {
             targetList.AppendJumpSpeed(item.Speed);
             targetList.Add(command);
 
-            isFirstJump = true;
+            isFirstMoveCopied = true;
           }
           else
           {
@@ -700,9 +700,9 @@ namespace RAYLASE.SPICE3Apps.EndlessMotf
       #endregion
 
       ValidateList(sourceList);
-      CommandList transformsedList = TransformToRelativeRepresentation(sourceList, out var occurrences);
+      CommandList transformedList = TransformToRelativeRepresentation(sourceList, out var occurrences);
 
-      ExtractTrajectory(transformsedList);
+      ExtractTrajectory(transformedList);
 
       #region ValidateTrajectory
       void ValidateTrajectory()
@@ -792,11 +792,11 @@ namespace RAYLASE.SPICE3Apps.EndlessMotf
       CalculateMatchingSpeed(beltDirection);
 
       Dictionary<int, int> transformedToTargetIndexMap;
-      var result = UnwrapTrajectory(_matchingBeltVelocity, transformsedList, out transformedToTargetIndexMap);
+      var result = UnwrapTrajectory(_matchingBeltVelocity, transformedList, out transformedToTargetIndexMap);
 
       // Branch targets are rewritten last, after all insertions and removals have fixed the final
       // output indices.
-      RemapAbsoluteBranchTargets(sourceList, occurrences, result, transformedToTargetIndexMap, transformsedList.Count);
+      RemapBranchTargets(sourceList, occurrences, result, transformedToTargetIndexMap, transformedList.Count);
       return result;
     }
 
@@ -838,11 +838,11 @@ namespace RAYLASE.SPICE3Apps.EndlessMotf
         $"Branch target position {sourceIndex} ({target}) does not correspond to any command remaining after eMOTF unwrapping.");
     }
 
-    private static void RemapAbsoluteBranchTargets(CommandList sourceList, Dictionary<Command, List<int>> sourceToTransformedOccurrences, CommandList targetList, Dictionary<int, int> transformedToTargetIndexMap, int transformedCount)
+    private static void RemapBranchTargets(CommandList sourceList, Dictionary<Command, List<int>> sourceToTransformedOccurrences, CommandList targetList, Dictionary<int, int> transformedToTargetIndexMap, int transformedCount)
     {
-      var absoluteBranchJumps = targetList.Where(command => _absoluteBranchCommandCodes.Contains(command.CmdCode));
+      var branchJumps = targetList.Where(command => _branchCommandCodes.Contains(command.CmdCode));
 
-      foreach (Command branchJump in absoluteBranchJumps)
+      foreach (Command branchJump in branchJumps)
       {
         var sourceTargetIndex = new CommandValueReader(branchJump).AsInt32;
         bool isRelative = _relativeBranchCommandCodes.Contains(branchJump.CmdCode);
