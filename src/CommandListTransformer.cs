@@ -480,7 +480,7 @@ namespace RAYLASE.SPICE3Apps.EndlessMotf
     /// the move. For a belt velocity (-2,0,0) and a 0.5 s move from (0,0,0) to (10,0,0), the
     /// scanner moves (9,0,0) at 18 units per second.
     /// </summary>
-    private RAYLASE.SPICE3.ClientLib.CommandList UnwrapTrajectory(Point3D beltVelocity, CommandList list, out Dictionary<int, int> transformedToTargetIndexMap)
+    private CommandList UnwrapTrajectory(Point3D beltVelocity, CommandList list, out Dictionary<int, int> transformedToTargetIndexMap)
     {
       var targetList = new CommandList();
 
@@ -648,14 +648,7 @@ namespace RAYLASE.SPICE3Apps.EndlessMotf
           continue;
         }
 
-        if (command.CmdCode == CommandCode.LoopEnd)
-        {
-          targetList.Add(command);
-        }
-        else
-        {
-          targetList.Add(command);
-        }
+        targetList.Add(command);
 
         // Records where each kept transformed command landed in the output; dropped commands have
         // no entry, so branch targets can be remapped.
@@ -791,8 +784,7 @@ namespace RAYLASE.SPICE3Apps.EndlessMotf
 
       CalculateMatchingSpeed(beltDirection);
 
-      Dictionary<int, int> transformedToTargetIndexMap;
-      var result = UnwrapTrajectory(_matchingBeltVelocity, transformedList, out transformedToTargetIndexMap);
+      var result = UnwrapTrajectory(_matchingBeltVelocity, transformedList, out var transformedToTargetIndexMap);
 
       // Branch targets are rewritten last, after all insertions and removals have fixed the final
       // output indices.
