@@ -247,18 +247,18 @@ namespace RAYLASE.SPICE3Apps.EndlessMotf
         public void ConvertList(int sourceListID, int targetListID)
         {
             CommandList sourceList = _client.List.Get(sourceListID);
-            CommandListTransformer cft = new(_client.Process.GetVariables());
+            CommandListTransformer transformer = new(_client.Process.GetVariables());
             Point3D direction = _client.Motf.GetConfig().MainDirection;
-            var newList = cft.ConvertList(sourceList, direction);
+            var newList = transformer.ConvertList(sourceList, direction);
             _contextLock.Wait();
             try
             {
                 _contextsByIds[targetListID] = new()
                 {
                     TargetID = targetListID,
-                    MatchingBeltSpeed = cft.MatchingBeltSpeed,
-                    PartLength = cft.PartLength,
-                    PartTotalTime = cft.PartTotalTime
+                    MatchingBeltSpeed = transformer.MatchingBeltSpeed,
+                    PartLength = transformer.PartLength,
+                    PartTotalTime = transformer.PartTotalTime
                 };
             }
             finally { _contextLock.Release(); }
@@ -275,7 +275,7 @@ namespace RAYLASE.SPICE3Apps.EndlessMotf
                     _client.List.Delete(targetListId);
                 }
                 _contextsByIds.Remove(targetListId);
-                _contextQueue = new(_contextQueue.ToList().Where(x => x != targetListId));
+                _contextQueue = new(_contextQueue.Where(x => x != targetListId));
             }
             finally { _contextLock.Release(); }
         }
@@ -480,9 +480,9 @@ namespace RAYLASE.SPICE3Apps.EndlessMotf
             }
             else
             {
-                var momentum = _beltPositions.Peek();
-                var counts = ((curPosition.Position - momentum.Position) & 0x1FFFFFF);
-                var deltaTimeUS = (curPosition.Time - momentum.Time).TotalMilliseconds * 1000;
+                var oldestPosition = _beltPositions.Peek();
+                var counts = ((curPosition.Position - oldestPosition.Position) & 0x1FFFFFF);
+                var deltaTimeUS = (curPosition.Time - oldestPosition.Time).TotalMilliseconds * 1000;
                 avgSpeed = (counts * _distancePerCount) / deltaTimeUS;
             }
 
@@ -593,12 +593,12 @@ namespace RAYLASE.SPICE3Apps.EndlessMotf
         private struct TimePosition
         {
             /// <summary>
-            /// The time since a certain <see cref="Time"/>.
+            /// The time at which <see cref="Position"/> was read.
             /// </summary>
             public DateTime Time;
 
             /// <summary>
-            /// The position as given by <see cref="Time"/>.
+            /// The encoder position read at <see cref="Time"/>.
             /// </summary>
             public int Position;
 
