@@ -36,7 +36,7 @@ namespace RAYLASE.SPICE3Apps.EndlessMotf
         ///    These specifiers can be combined arbitray.
         /// </summary>
         private readonly (string, string)[] _commandDictionary;
-        private string[] _token;
+        private string[] _tokens;
 
         public string Command { get; private set; }
 
@@ -76,34 +76,34 @@ namespace RAYLASE.SPICE3Apps.EndlessMotf
 
         private void ValidateCommand()
         {
-            if (_token.Length == 0)
+            if (_tokens.Length == 0)
             {
                 throw new System.FormatException("Empty buffer: Nothing to parse");
             }
 
-            if (string.IsNullOrWhiteSpace(_token[0]))
+            if (string.IsNullOrWhiteSpace(_tokens[0]))
             {
                 throw new System.FormatException("Invalid command");
             }
 
             if (!_commandDictionary.Any((n) => n.Item1 == Command))
             {
-                throw new System.FormatException($"Unknown command: '{_token[0]}'");
+                throw new System.FormatException($"Unknown command: '{_tokens[0]}'");
             }
         }
 
         private void ValidateArguments(string argumentTypes)
         {
-            if (_token.Length == 0)
+            if (_tokens.Length == 0)
             {
                 throw new System.FormatException("Empty buffer: Nothing to parse");
             }
-            if (string.IsNullOrWhiteSpace(_token[0]))
+            if (string.IsNullOrWhiteSpace(_tokens[0]))
             {
                 throw new System.FormatException("Invalid command");
             }
 
-            int argumentCount = _token.Length - 1;
+            int argumentCount = _tokens.Length - 1;
             int expectedCount = argumentTypes.Length;
             if (argumentCount < expectedCount)
             {
@@ -116,9 +116,9 @@ namespace RAYLASE.SPICE3Apps.EndlessMotf
                 argumentIndex++;
                 bool parsed = argumentType switch
                 {
-                    'i' => int.TryParse(_token[argumentIndex], NumberStyles.Integer, CultureInfo.InvariantCulture, out _),
-                    'f' => float.TryParse(_token[argumentIndex], NumberStyles.Float, CultureInfo.InvariantCulture, out _),
-                    'd' => double.TryParse(_token[argumentIndex], NumberStyles.Float, CultureInfo.InvariantCulture, out _),
+                    'i' => int.TryParse(_tokens[argumentIndex], NumberStyles.Integer, CultureInfo.InvariantCulture, out _),
+                    'f' => float.TryParse(_tokens[argumentIndex], NumberStyles.Float, CultureInfo.InvariantCulture, out _),
+                    'd' => double.TryParse(_tokens[argumentIndex], NumberStyles.Float, CultureInfo.InvariantCulture, out _),
                     's' => true, // strings are fine as they are. No format checking is required
                     _ => throw new System.FormatException($"Software booboo: Unknown argument specifier: '{argumentType}'"),
                 };
@@ -143,15 +143,15 @@ namespace RAYLASE.SPICE3Apps.EndlessMotf
         public void Parse(byte[] buffer, int bytesReceived)
         {
             var rawRequest = Encoding.ASCII.GetString(buffer, 0, bytesReceived);
-            _token = rawRequest.Split(' ');
-            Command = _token.Length > 0 ? _token[0].Trim().ToLower() : null;
+            _tokens = rawRequest.Split(' ');
+            Command = _tokens.Length > 0 ? _tokens[0].Trim().ToLower() : null;
 
             Validate();
         }
 
-        public int GetIntegerAt(int index) => int.Parse(_token[index + 1], CultureInfo.InvariantCulture);
-        public float GetFloatAt(int index) => float.Parse(_token[index + 1], CultureInfo.InvariantCulture);
-        public double GetDoubleAt(int index) => double.Parse(_token[index + 1], CultureInfo.InvariantCulture);
-        public string GetStringAt(int index) => _token[index + 1];
+        public int GetIntegerAt(int index) => int.Parse(_tokens[index + 1], CultureInfo.InvariantCulture);
+        public float GetFloatAt(int index) => float.Parse(_tokens[index + 1], CultureInfo.InvariantCulture);
+        public double GetDoubleAt(int index) => double.Parse(_tokens[index + 1], CultureInfo.InvariantCulture);
+        public string GetStringAt(int index) => _tokens[index + 1];
     }
 }
