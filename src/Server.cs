@@ -172,7 +172,7 @@ namespace RAYLASE.SPICE3Apps.EndlessMotf
         }
 
         /// <summary>
-        /// Reads allday until we get the eom-sign. This prevents the overhead of decoding/parsing a package until we
+        /// Reads until we get the eom-sign. This prevents the overhead of decoding/parsing a package until we
         /// fully received it. Also, there may be a maximum size on how much data can be read at once.
         /// </summary>
         /// <returns>Returns the number of bytes received if everything went 'okay'</returns>
