@@ -628,29 +628,24 @@ namespace RAYLASE.SPICE3Apps.EndlessMotf
             AppendMove(item, time);
           }
 
-          if (targetList.Count > targetListCountBefore)
-          {
-            transformedToTargetIndexMap[x] = targetListCountBefore;
-          }
-
           prevTrajectoryPosition++;
-          continue;
         }
-
         // These setters are already applied in the trajectory and are left out of the output list.
-        if (command.CmdCode == CommandCode.SetJumpSpeed ||
-            command.CmdCode == CommandCode.SetJumpDelay ||
-            command.CmdCode == CommandCode.SetMarkDelay ||
-            command.CmdCode == CommandCode.SetMarkPolyDelay ||
-            command.CmdCode == CommandCode.SetMarkSpeed ||
-            command.CmdCode == CommandCode.Jump3_Pos_Step)
+        else if (command.CmdCode == CommandCode.SetJumpSpeed ||
+                 command.CmdCode == CommandCode.SetJumpDelay ||
+                 command.CmdCode == CommandCode.SetMarkDelay ||
+                 command.CmdCode == CommandCode.SetMarkPolyDelay ||
+                 command.CmdCode == CommandCode.SetMarkSpeed ||
+                 command.CmdCode == CommandCode.Jump3_Pos_Step)
         {
           continue;
         }
+        else
+        {
+          targetList.Add(command);
+        }
 
-        targetList.Add(command);
-
-        // Records where each kept transformed command landed in the output; dropped commands have
+        // Records where each move or kept command landed in the output; dropped commands have
         // no entry, so branch targets can be remapped.
         if (targetList.Count > targetListCountBefore)
         {
