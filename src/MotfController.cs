@@ -316,9 +316,14 @@ namespace RAYLASE.SPICE3Apps.EndlessMotf
             _contextLock.Wait();
             try
             {
+                bool isNewRun = _currentContext == null || !IsRunning;
+                if (isNewRun)
+                {
+                    _contextQueue.Clear();   // what was queued under an earlier run ended with it: a new run begins with its own list
+                }
                 _contextQueue.Enqueue(targetListID);
 
-                if (_currentContext == null || !IsRunning)
+                if (isNewRun)
                 {
                     SwitchContext();
                     PrepareBeltMeasurements();
@@ -405,7 +410,6 @@ namespace RAYLASE.SPICE3Apps.EndlessMotf
                 _controllerThread.Join(1000);
             }
             _currentContext = null;
-            _contextQueue.Clear();   // nothing queued is run under this controller any more: the next Start begins with its own list
         }
 
         internal virtual void SetFactorSpeed(double speed) => _client.Motf.SetFactor1xSpeed(speed);
@@ -562,12 +566,6 @@ namespace RAYLASE.SPICE3Apps.EndlessMotf
                                 // Abort to ensure the part's ejection from the system
                                 _logger.Info($"MOTF SpeedScale {scale} was {stateViolationsInRow} consecutive times outside the limit [{MinSpeedScale}, {MaxSpeedScale}]. Aborting Execution");
                                 _client.List.AbortExecution();
-                                _contextLock.Wait(_cancellationToken);
-                                try
-                                {
-                                    _contextQueue.Clear();   // the abort has dropped the queued lists too
-                                }
-                                finally { _contextLock.Release(); }
                                 break;
                             }
                         }
